@@ -17,8 +17,8 @@ using Newtonsoft.Json.Linq;
 namespace BraviLin.Models
 {
     /// <summary>
-    /// Only FirmwareVersion, FirmwareProgress and SoftwareProgress raise change notifications; the
-    /// other setters never do.
+    /// Only FirmwareVersion, FirmwareInfo, FirmwareProgress and SoftwareProgress raise change
+    /// notifications; the other setters never do.
     /// </summary>
     public class Device : INotifyPropertyChanged
     {
@@ -282,8 +282,9 @@ namespace BraviLin.Models
                 Log.WarnFormat("GetFirmwareVersion error from: {0}, {1}", IP, e);
             }
 
-            // This is raised even when parsing failed, so the view re-reads the previous value.
+            // These are raised even when parsing failed, so the view re-reads the previous values.
             NotifyPropertyChanged("FirmwareVersion");
+            NotifyPropertyChanged("FirmwareInfo");
         }
 
         /// <summary>

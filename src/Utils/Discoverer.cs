@@ -266,9 +266,9 @@ namespace BraviLin.Utils
         }
 
         /// <summary>
-        /// Returns one pending task per address, which resolves to null on failure. The end byte is
-        /// not included unless start and end are equal. For example, .10 to .20 probes .10 to .19,
-        /// and a start greater than the end gives an empty list.
+        /// Returns one pending task per address, which resolves to null on failure. Both ends are
+        /// included. For example, .10 to .20 probes .10 to .20, and a start greater than the end
+        /// gives an empty list.
         /// </summary>
         public static List<Task<Device>> IPRangeDiscovery(IPAddress rangeStart, IPAddress rangeEnd)
         {
@@ -297,11 +297,12 @@ namespace BraviLin.Utils
             }
             else
             {
-                for (byte i = rangeStartByte; i < rangeEndByte; i++)
+                // An int counter, so that an end of 255 does not wrap the loop around.
+                for (int i = rangeStartByte; i <= rangeEndByte; i++)
                 {
-                    // The loop byte is copied so each lambda captures its own address rather than
+                    // The loop value is copied so each lambda captures its own address rather than
                     // the shared loop variable.
-                    byte node = i;
+                    byte node = (byte)i;
                     tasks.Add(Task.Factory.StartNew(async () => await Discoverer.PingDevice(new IPAddress(new byte[] {
                                                             rangeStartBytes[0],
                                                             rangeStartBytes[1],

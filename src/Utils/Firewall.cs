@@ -8,9 +8,10 @@ using System.Security.Principal;
 
 namespace BraviLin.Utils { 
     /// <summary>
-    /// Checks whether discovery traffic can reach this program and, when no rule with the expected
-    /// name exists, tries to add one. True means discovery can go ahead or an add was attempted;
-    /// false means the check was denied or a named rule exists yet the port is still not open.
+    /// Checks whether discovery traffic can reach this program and, when no rule with the name that
+    /// AddFirewallRule gives exists, tries to add one. True means discovery can go ahead or an add
+    /// was attempted; false means the check was denied or a named rule exists yet the port is
+    /// still not open.
     /// </summary>
     public static class Firewall {
         public static bool CheckFirewall(int port) {
@@ -27,7 +28,7 @@ namespace BraviLin.Utils {
                 // Matches by exact rule name only; port, direction and enabled state of that rule
                 // are not looked at.
                 var firewallRules = from rule in ((IEnumerable)policy.Rules).OfType<INetFwRule>()
-                                    where rule.Name == "ElteTor UDP Discovery"
+                                    where rule.Name == $"Inbound UDP on Port {port}"
                                     select rule;
                 if (firewallRules.FirstOrDefault() == null) {
                     // The add result is ignored, so true is returned even when the elevated netsh
@@ -36,9 +37,10 @@ namespace BraviLin.Utils {
                     return true;
                 }
 
+                // With the rule in place, the port is asked about again for any program.
                 manager.IsPortAllowed(null, NET_FW_IP_VERSION_.NET_FW_IP_VERSION_V4, port, null, NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_UDP, out allowed, out restricted);
 
-                return false;
+                return (bool)allowed && !(bool)restricted;
             } catch(Exception e) {
                 // Access denied while reading the firewall settings.
                 if(e.HResult == -2147024891) {

@@ -1,6 +1,5 @@
 using MahApps.Metro.Controls;
 using Microsoft.Win32;
-using MvvmDialogs;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -370,15 +369,14 @@ namespace BraviLin.Views
 					return;
 				}
 			}
-			// The slider level (0–100) is sent only when no listed device is non-lighting;
-			// otherwise the toggle is sent as 1 or 0. The check covers the whole Devices list, not
-			// just the selection.
-			var value = !vm.Devices.Any(d => !d.IsLighting) ? Convert.ToInt32(outputControlSlider.Value) : (outputControlToggle.IsChecked == true ? 1 : 0);
+			// The slider level (0–100) is sent only when no selected device is non-lighting, as the
+			// flyout shows the slider; otherwise the toggle is sent as 1 or 0.
+			var value = !devices.Any(d => !d.IsLighting) ? Convert.ToInt32(outputControlSlider.Value) : (outputControlToggle.IsChecked == true ? 1 : 0);
 
 			var taskList = new List<Task<bool>>();
-			// The last OutputUpdate argument is true whenever any listed device is lighting, for
+			// The last OutputUpdate argument is true whenever any selected device is lighting, for
 			// every selected device.
-			if (vm.Devices.Any(d => d.IsLighting))
+			if (devices.Any(d => d.IsLighting))
 			{
 				foreach (var device in devices)
 				{
@@ -868,9 +866,9 @@ namespace BraviLin.Views
 			// Selection is read from the full Devices list here, while the operations read
 			// GetFilteredDevices.
 			var someDevicesSelected = vm.Devices.Any(d => d.Selected);
-			// The lighting-only buttons depend on an exact type string, unlike the firmware
-			// choice, which uses Contains("ETX8").
-			var anyLightingDevicesSelected = vm.Devices.Where(d => d.Selected).Any(d => d.DeviceType == "ETX8-SSA-277");
+			// The lighting-only buttons follow Device.IsLighting, unlike the firmware choice, which
+			// uses Contains("ETX8").
+			var anyLightingDevicesSelected = vm.Devices.Where(d => d.Selected).Any(d => d.IsLighting);
 
 			selectDevicesLabel.Visibility = someDevicesSelected ? Visibility.Collapsed : Visibility.Visible;
 			allDeviceOperations.Visibility = (someDevicesSelected) ? Visibility.Visible : Visibility.Collapsed;
