@@ -61,6 +61,7 @@ namespace BraviLin.Tests
         public async Task Firmware_query_reads_versions_and_transmitters()
         {
             var vm = new MainViewModel();
+            Assert.True(vm.QueryFirmwareInfo().IsCompleted);
             vm.Devices.Add(await Find(vm, "127.0.0.2"));
             vm.Devices.Add(await Find(vm, "127.0.0.3"));
             var raised = new List<string>();
