@@ -843,8 +843,12 @@ namespace BraviLin.Views
 
 		private void OnUnselectAll(object sender, RoutedEventArgs e)
 		{
-			UpdateAvailableOperations();
 			var d = (MainViewModel)DataContext;
+			foreach (var device in d.Devices)
+				device.Selected = false;
+			// Selected raises no change notification, so the rows are rebuilt to show it.
+			deviceDataGrid.Items.Refresh();
+			UpdateAvailableOperations();
 		}
 
 		private void OnSelect(object sender, RoutedEventArgs e)

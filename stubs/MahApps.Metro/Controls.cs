@@ -136,15 +136,16 @@ namespace MahApps.Metro.Controls
     }
 
     /// <summary>
-    /// A busy indicator, drawn as an indeterminate progress bar while active.
+    /// A busy indicator, shown as an indeterminate progress bar only while active.
     /// </summary>
     public class ProgressRing : ProgressBar
     {
         public static readonly DependencyProperty IsActiveProperty = DependencyProperty.Register(nameof(IsActive), typeof(bool), typeof(ProgressRing),
-            new PropertyMetadata(false, (d, e) => ((ProgressRing)d).IsIndeterminate = (bool)e.NewValue));
+            new PropertyMetadata(false, OnIsActiveChanged));
 
         public ProgressRing()
         {
+            Visibility = Visibility.Collapsed;
             Width = 120;
             Height = 12;
         }
@@ -153,6 +154,14 @@ namespace MahApps.Metro.Controls
         {
             get { return (bool)GetValue(IsActiveProperty); }
             set { SetValue(IsActiveProperty, value); }
+        }
+
+        private static void OnIsActiveChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var ring = (ProgressRing)d;
+            bool active = (bool)e.NewValue;
+            ring.IsIndeterminate = active;
+            ring.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
         }
     }
 }
