@@ -55,6 +55,10 @@ namespace BraviLin.Tests
             Assert.Equal(new[] { "ETX8-SSA-277", "MGT500E", "MGT500", "MGT100" }, found.Where(d => d != null).OrderBy(d => d.IPv4).Select(d => d.DeviceType));
             Assert.Equal(new[] { "02:00:00:00:00:04", "02:00:00:00:00:05" }, found.Where(d => d?.IsOlimex == false).Select(d => d.MacAddress).OrderBy(m => m));
             Assert.Equal(4, vm.Devices.Count);
+
+            // 127.0.0.254 is unreachable in the test namespace, so it answers no ping.
+            var pinged = await Task.WhenAll(Discoverer.IPRangeDiscovery(IPAddress.Parse("127.0.0.253"), IPAddress.Parse("127.0.0.254")));
+            Assert.Equal(new[] { "127.0.0.253", null }, pinged.Select(d => d?.IPv4));
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using BraviLin.Models;
 using BraviLin.Utils;
 using BraviLin.ViewModels;
+using DeviceStandIn;
 using Newtonsoft.Json;
 using Xunit;
 using static BraviLin.Tests.StandInDevices;
@@ -91,6 +92,28 @@ namespace BraviLin.Tests
             Assert.False((await Update.NetworkUpdateDHCP(olimex, Username, wrong, "")).Item1);
             Assert.False(await Update.HostnameUpdate(olimex, Username, wrong, "x"));
             Assert.False(await Update.LabelUpdate(olimex, Username, wrong, 1, "x"));
+        }
+
+        [Fact]
+        public async Task Quotes_and_backslashes_in_the_credentials_log_in()
+        {
+            const string username = "ad\"min", password = "se\\cr\"et";
+            var standIn = new SimulatedDevice(IPAddress.Parse("127.0.0.9"), false, "1066000009", username, password);
+            try
+            {
+                Assert.True(await Update.HostnameUpdate(new Device(standIn.Address), username, password, "booth-9"));
+                Assert.Equal("booth-9", standIn.Hostname);
+            }
+            finally
+            {
+                standIn.Stop();
+            }
+        }
+
+        [Fact]
+        public void A_value_type_command_can_be_asked_before_its_parameter_is_bound()
+        {
+            Assert.True(new RelayCommand<int>(_ => { }, i => i == 0).CanExecute(null));
         }
 
         [Fact]

@@ -256,7 +256,7 @@ namespace BraviLin.Models
             CookieContainer cookies = new CookieContainer();
             HttpClientHandler handler = new HttpClientHandler();
             handler.CookieContainer = cookies;
-            HttpClient client = new HttpClient(handler);
+            using HttpClient client = new HttpClient(handler);
 
             Log.InfoFormat("GetFirmwareVersion to {0}", IP);
 
@@ -269,7 +269,7 @@ namespace BraviLin.Models
 
             // This header is added after authorization, so it applies to the version request.
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            var response = await client.GetAsync(versionUrl);
+            using var response = await client.GetAsync(versionUrl);
             string stringResponse = await response.Content.ReadAsStringAsync();
             JObject jsonResponse = JObject.Parse(stringResponse);
             try

@@ -65,7 +65,7 @@ namespace NetFwTypeLib {
 	/// Declares only IsPortAllowed. A COM interop interface must list methods in vtable order, so
 	/// late binding by DispId is what makes this partial declaration usable.
 	/// </summary>
-	[ComImport, TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FOleAutomation | TypeLibTypeFlags.FNonExtensible), Guid("F7898AF5-CAC4-4632-A2EC-DA06E5111AF2")]
+	[ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FOleAutomation | TypeLibTypeFlags.FNonExtensible), Guid("F7898AF5-CAC4-4632-A2EC-DA06E5111AF2")]
 	public interface INetFwMgr
 	{
 		/// <summary>
@@ -75,7 +75,7 @@ namespace NetFwTypeLib {
 		void IsPortAllowed([In, MarshalAs(UnmanagedType.BStr)] string imageFileName, [In] NET_FW_IP_VERSION_ IpVersion, [In] int portNumber, [In, MarshalAs(UnmanagedType.BStr)] string localAddress, [In] NET_FW_IP_PROTOCOL_ ipProtocol, [MarshalAs(UnmanagedType.Struct)] out object allowed, [MarshalAs(UnmanagedType.Struct)] out object restricted);
 	}
 
-	[ComImport, TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FOleAutomation | TypeLibTypeFlags.FNonExtensible), Guid("AF230D27-BABA-4E42-ACED-F524F22CFCE2")]
+	[ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FOleAutomation | TypeLibTypeFlags.FNonExtensible), Guid("AF230D27-BABA-4E42-ACED-F524F22CFCE2")]
 	public interface INetFwRule
 	{
 		/// <summary>
@@ -88,7 +88,7 @@ namespace NetFwTypeLib {
 	/// <summary>
 	/// Only the enumerator is declared, which is enough for callers that cast Rules to IEnumerable.
 	/// </summary>
-	[ComImport, TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FOleAutomation | TypeLibTypeFlags.FNonExtensible), Guid("9C4C6277-5027-441E-AFAE-CA1F542DA009")]
+	[ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FOleAutomation | TypeLibTypeFlags.FNonExtensible), Guid("9C4C6277-5027-441E-AFAE-CA1F542DA009")]
 	public interface INetFwRules : IEnumerable
 	{
 		[return: MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "System.Runtime.InteropServices.CustomMarshalers.EnumeratorToEnumVariantMarshaler, CustomMarshalers, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
@@ -96,7 +96,7 @@ namespace NetFwTypeLib {
 		new IEnumerator GetEnumerator();
 	}
 
-	[ComImport, TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FOleAutomation | TypeLibTypeFlags.FNonExtensible), Guid("98325047-C671-4174-8D81-DEFCD3F03186")]
+	[ComImport, InterfaceType(ComInterfaceType.InterfaceIsIDispatch), TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FOleAutomation | TypeLibTypeFlags.FNonExtensible), Guid("98325047-C671-4174-8D81-DEFCD3F03186")]
 	public interface INetFwPolicy2
 	{
 		/// <summary>

@@ -147,8 +147,9 @@ namespace BraviLin.Utils
                 udpServer.ExclusiveAddressUse = false;
                 udpServer.JoinMulticastGroup((int)multicastIndex, multicastAddr);
 
-                // Replaces the socket that joined the multicast group. The listener therefore uses
-                // a fresh dual-mode socket and does not keep that membership.
+                // Closes and replaces the socket that joined the multicast group. The listener
+                // therefore uses a fresh dual-mode socket and does not keep that membership.
+                udpServer.Client.Close();
                 udpServer.Client = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp);
                 udpServer.Client.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, false);
                 udpServer.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -156,7 +157,7 @@ namespace BraviLin.Utils
 
                 udpServer.Client.ReceiveTimeout = 1000;
 
-                UdpClient udpSend = new UdpClient(AddressFamily.InterNetworkV6);
+                using UdpClient udpSend = new UdpClient(AddressFamily.InterNetworkV6);
                 udpSend.JoinMulticastGroup((int)multicastIndex, multicastAddr);
 
                 // The multicast target uses port 22099, not discoveryPort. Replies are still
@@ -191,7 +192,7 @@ namespace BraviLin.Utils
                     responses.Add(new UDPResponse(response_bytes, inEndPoint));
                 }
             }
-            catch (TimeoutException)
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.TimedOut)
             {
                 udpServer.Close();
             }
@@ -317,10 +318,9 @@ namespace BraviLin.Utils
 
         protected static async Task<Device> PingDevice(IPAddress addr)
         {
-            Ping ping = new Ping();
-            // Because this is true, the ICMP check is never made. Every address in the range is
-            // returned as a device without a check that it exists.
-            bool skipPingForTesting = true;
+            using Ping ping = new Ping();
+            // While this is false, an address that answers no ping is not returned as a device.
+            bool skipPingForTesting = false;
             try
             {
                 if (!skipPingForTesting)
@@ -403,7 +403,7 @@ namespace BraviLin.Utils
             string url = device.Url + infoRoute;
             try
             {
-                HttpClient client = new HttpClient
+                using HttpClient client = new HttpClient
                 {
                     DefaultRequestHeaders =
                     {
@@ -412,7 +412,7 @@ namespace BraviLin.Utils
                     Timeout = TimeSpan.FromSeconds(6)
                 };
 
-                HttpResponseMessage response = await client.GetAsync(url);
+                using HttpResponseMessage response = await client.GetAsync(url);
 
                 if (!response.IsSuccessStatusCode)
                 {

@@ -68,7 +68,7 @@ namespace BraviLin.Utils {
 
             // A declined UAC prompt surfaces as an exception from Process.Start, which propagates
             // to the caller.
-            Process process = Process.Start(startInfo);
+            using Process process = Process.Start(startInfo);
             if(process != null) {
                 process.WaitForExit();
                 return process.ExitCode == 0;

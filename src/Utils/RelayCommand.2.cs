@@ -20,8 +20,9 @@ namespace BraviLin.Utils
 
         public bool CanExecute(object parameter)
         {
-            // A parameter that is not a T makes this cast throw.
-            return _canExecute == null || _canExecute((T)parameter);
+            // A parameter that is not yet bound is null and is asked about as default(T); any other
+            // parameter that is not a T makes this cast throw.
+            return _canExecute == null || _canExecute(parameter == null ? default : (T)parameter);
         }
 
         public event EventHandler CanExecuteChanged

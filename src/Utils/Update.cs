@@ -49,9 +49,9 @@ namespace BraviLin.Utils
         public async static Task<bool> AuthorizeAsync(Device device, string username, string password, HttpClient client)
         {
             string url = device.Url + LOGIN_ROUTE;
-            // The JSON is built by string concatenation with no escaping. A quote or backslash in
-            // the username or password changes the body that the device receives.
-            HttpContent content = new StringContent("{ \"username\": \"" + username + "\", \"password\":\"" + password + "\" }", Encoding.UTF8, "application/json");
+            // The credentials are written as escaped JSON strings, so a quote or backslash in the
+            // username or password reaches the device as typed.
+            HttpContent content = new StringContent("{ \"username\": " + JsonConvert.ToString(username) + ", \"password\":" + JsonConvert.ToString(password) + " }", Encoding.UTF8, "application/json");
             HttpResponseMessage response = await client.PostAsync(url, content);
 
             if (!response.IsSuccessStatusCode)
@@ -83,6 +83,7 @@ namespace BraviLin.Utils
             // sets goes with the multipart post.
             if (!await AuthorizeAsync(device, username, password, client))
             {
+                client.Dispose();
                 return (false, null);
             }
 
@@ -97,6 +98,7 @@ namespace BraviLin.Utils
             if (!response.IsSuccessStatusCode)
             {
                 Log.WarnFormat("Failed to SW update {0}: status code {1}", device.IP, response.StatusCode);
+                client.Dispose();
                 return (false, null);
             }
 
@@ -122,6 +124,7 @@ namespace BraviLin.Utils
 
             if (!await AuthorizeAsync(device, username, password, client))
             {
+                client.Dispose();
                 return (false, null);
             }
 
@@ -139,6 +142,7 @@ namespace BraviLin.Utils
             if (!response.IsSuccessStatusCode)
             {
                 Log.WarnFormat("Failed to FW update {0}: status code {1}", device.IP, response.StatusCode);
+                client.Dispose();
                 return (false, null);
             }
 
@@ -156,7 +160,7 @@ namespace BraviLin.Utils
             {
                 CookieContainer = cookies
             };
-            HttpClient client = new HttpClient(handler);
+            using HttpClient client = new HttpClient(handler);
             int totalChannels = 8; // always 8
 
             string updateUrl = device.Url + LIGHTING_UPDATE_ROUTE;
@@ -202,7 +206,7 @@ namespace BraviLin.Utils
             {
                 CookieContainer = cookies
             };
-            HttpClient client = new HttpClient(handler);
+            using HttpClient client = new HttpClient(handler);
 
             Log.InfoFormat("Setting channel output on {0}", device.IP);
             if (!await AuthorizeAsync(device, username, password, client))
@@ -267,7 +271,7 @@ namespace BraviLin.Utils
             {
                 CookieContainer = cookies
             };
-            HttpClient client = new HttpClient(handler);
+            using HttpClient client = new HttpClient(handler);
 
             Log.InfoFormat("Set network on {0} s/n {1} to {2}, mask {3} gw {4} dns {5}", device.IP, device.SerialNumber, newIp, subnetMask, gateway, dns);
 
@@ -299,7 +303,7 @@ namespace BraviLin.Utils
             {
                 CookieContainer = cookies
             };
-            HttpClient client = new HttpClient(handler);
+            using HttpClient client = new HttpClient(handler);
 
             Log.InfoFormat("Set network on {0} s/n {1} to DHCP", device.IP, device.SerialNumber);
 
@@ -331,7 +335,7 @@ namespace BraviLin.Utils
             {
                 CookieContainer = cookies
             };
-            HttpClient client = new HttpClient(handler);
+            using HttpClient client = new HttpClient(handler);
 
             Log.InfoFormat("Set hostname on {0} s/n {1} to {2}", device.IP, device.SerialNumber, hostname);
 
@@ -351,7 +355,7 @@ namespace BraviLin.Utils
 
         /// <summary>
         /// Renames channel id with a PUT to that channel's route. The name is inserted into the
-        /// JSON without escaping.
+        /// JSON as an escaped string.
         /// </summary>
         public async static Task<bool> LabelUpdate(Device device, string username, string password, int id, string name)
         {
@@ -360,7 +364,7 @@ namespace BraviLin.Utils
             {
                 CookieContainer = cookies
             };
-            HttpClient client = new HttpClient(handler);
+            using HttpClient client = new HttpClient(handler);
 
             Log.InfoFormat("Set label on {0} s/n {1} to {2}", device.IP, device.SerialNumber, name);
 
@@ -371,7 +375,7 @@ namespace BraviLin.Utils
                 return false;
             }
 
-            string json = "{\"name\":\"" + name + "\"}";
+            string json = "{\"name\":" + JsonConvert.ToString(name) + "}";
             HttpResponseMessage response = await client.PutAsync(updateUrl, new StringContent(json, Encoding.UTF8, "application/json"));
 
             return response.IsSuccessStatusCode;

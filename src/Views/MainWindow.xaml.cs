@@ -175,7 +175,7 @@ namespace BraviLin.Views
 				mgt = firmwarePcxMgt.IsChecked == true;
 				try
 				{
-					tx = firmwarePcxTx.Text.Split(' ', ',').Select(n => int.Parse(n.Trim())).ToArray();
+					tx = firmwarePcxTx.Text.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(n => int.Parse(n.Trim())).ToArray();
 					// MCS takes exactly one number.
 					mcs = new int[] { int.Parse(firmwarePcxMcs.Text) };
 				}
@@ -361,7 +361,7 @@ namespace BraviLin.Views
 
 				try
 				{
-					channels = str.Split(' ', ',').Select(s => int.Parse(s.Trim())).ToArray();
+					channels = str.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => int.Parse(s.Trim())).ToArray();
 				}
 				catch
 				{
@@ -589,28 +589,37 @@ namespace BraviLin.Views
 
 			IPAddress start_ip, end_ip;
 			var match = range_pattern.Match(range_input);
-			if (match.Success)
+			try
 			{
-				start_ip = IPAddress.Parse($"{match.Groups[1]}.{match.Groups[2]}");
-				end_ip = IPAddress.Parse($"{match.Groups[1]}.{match.Groups[3]}");
-			}
-			else if ((match = cidr_pattern.Match(range_input)).Success)
-			{
-				if (int.Parse(match.Groups[2].Value) < 24)
+				if (match.Success)
 				{
-					MessageBox.Show("CIDR mask must be /24 or greater.");
+					start_ip = IPAddress.Parse($"{match.Groups[1]}.{match.Groups[2]}");
+					end_ip = IPAddress.Parse($"{match.Groups[1]}.{match.Groups[3]}");
+				}
+				else if ((match = cidr_pattern.Match(range_input)).Success)
+				{
+					if (int.Parse(match.Groups[2].Value) < 24)
+					{
+						MessageBox.Show("CIDR mask must be /24 or greater.");
+						return;
+					}
+					var network = IPNetwork.Parse(match.Groups[0].Value);
+					start_ip = network.FirstUsable;
+					end_ip = network.LastUsable;
+				}
+				else if ((match = single_ip_pattern.Match(range_input)).Success)
+				{
+					start_ip = end_ip = IPAddress.Parse(match.Value);
+				}
+				else
+				{
+					MessageBox.Show("IP range format not recognized.");
 					return;
 				}
-				var network = IPNetwork.Parse(match.Groups[0].Value);
-				start_ip = network.FirstUsable;
-				end_ip = network.LastUsable;
 			}
-			else if ((match = single_ip_pattern.Match(range_input)).Success)
+			catch (Exception)
 			{
-				start_ip = end_ip = IPAddress.Parse(match.Value);
-			}
-			else
-			{
+				// An octet above 255 or a mask above 32 matches the patterns but does not parse.
 				MessageBox.Show("IP range format not recognized.");
 				return;
 			}
@@ -774,8 +783,7 @@ namespace BraviLin.Views
 					break;
 				case "firmware":
 					// The firmware flavour is chosen from the first selected device only. If its
-					// type matches neither check, currentOperation keeps whatever value it had
-					// before.
+					// type matches neither check, the flyout does not open.
 					var device = vm.Devices.Where(d => d.Selected).First();
 					if (device.DeviceType.Contains("ETX8"))
 					{
@@ -784,6 +792,11 @@ namespace BraviLin.Views
 					else if (device.DeviceType.Equals("MGT500E"))
 					{
 						currentOperation = MainViewModel.BulkOperation.FirmwarePCX;
+					}
+					else
+					{
+						MessageBox.Show("Firmware update is not available for " + device.DeviceType + ".");
+						return;
 					}
 					break;
 				case "lighting":

@@ -137,7 +137,15 @@ namespace DeviceStandIn
             JToken reply;
             lock (this)
             {
-                (status, reply) = Route(request.HttpMethod + " " + path, body, request.ContentType, request.Cookies["session"]?.Value, context.Response);
+                try
+                {
+                    (status, reply) = Route(request.HttpMethod + " " + path, body, request.ContentType, request.Cookies["session"]?.Value, context.Response);
+                }
+                catch (Newtonsoft.Json.JsonReaderException)
+                {
+                    // A body that is not JSON is refused, as a device does.
+                    (status, reply) = (400, null);
+                }
             }
 
             context.Response.StatusCode = status;
