@@ -79,7 +79,6 @@ namespace BraviLin.Utils
 
         public async Task IPv4Discovery()
         {
-            byte[] PKT_BCAST = discoveryPacket;
             IPEndPoint BROADCAST = new IPEndPoint(IPAddress.Broadcast, discoveryPort);
 
             // The listener and the sender both bind the same local address and port. This only
@@ -104,7 +103,7 @@ namespace BraviLin.Utils
                     udpClient.Client.Bind(BINDING_LOCAL);
                     // Only the first 4 bytes of the discovery packet are sent, so the packet must
                     // be at least 4 bytes long.
-                    udpClient.Send(PKT_BCAST, 4, BROADCAST);
+                    udpClient.Send(discoveryPacket, 4, BROADCAST);
                     udpClient.Close();
                 }
 
@@ -121,9 +120,6 @@ namespace BraviLin.Utils
         public async Task IPv6Discovery()
         {
             //IPv6 with UDP
-            byte[] PKT_BCAST = discoveryPacket;
-            IPEndPoint BROADCAST = new IPEndPoint(IPAddress.Broadcast, discoveryPort);
-
             IPEndPoint BINDING_LOCAL = new IPEndPoint(GetIPv6(), discoveryPort);
             IPEndPoint RESPONSE_LOCAL = new IPEndPoint(GetIPv6(), discoveryPort);
             // Prefers a global IPv6 address of the host, not link-local or Teredo, over the
@@ -139,13 +135,12 @@ namespace BraviLin.Utils
 
             IPAddress multicastAddress = IPAddress.Parse("FF02::1");
             IPv6MulticastOption option = new IPv6MulticastOption(multicastAddress);  // link-local all-nodes multicast group
-            IPAddress multicastAddr = option.Group;
             long multicastIndex = option.InterfaceIndex;
 
             using (var udpServer = new UdpClient(AddressFamily.InterNetworkV6))
             {
                 udpServer.ExclusiveAddressUse = false;
-                udpServer.JoinMulticastGroup((int)multicastIndex, multicastAddr);
+                udpServer.JoinMulticastGroup((int)multicastIndex, multicastAddress);
 
                 // Closes and replaces the socket that joined the multicast group. The listener
                 // therefore uses a fresh dual-mode socket and does not keep that membership.
@@ -158,15 +153,15 @@ namespace BraviLin.Utils
                 udpServer.Client.ReceiveTimeout = 1000;
 
                 using UdpClient udpSend = new UdpClient(AddressFamily.InterNetworkV6);
-                udpSend.JoinMulticastGroup((int)multicastIndex, multicastAddr);
+                udpSend.JoinMulticastGroup((int)multicastIndex, multicastAddress);
 
-                // The multicast target uses port 22099, not discoveryPort. Replies are still
-                // received on discoveryPort.
-                IPEndPoint multicastEndpoint = new IPEndPoint(multicastAddress, 22099);
+                // The multicast target uses the Olimex discovery port, not discoveryPort. Replies
+                // are still received on discoveryPort.
+                IPEndPoint multicastEndpoint = new IPEndPoint(multicastAddress, OlimexDiscoverer.DISCOVERY_PORT);
                 udpSend.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 udpSend.Client.Bind(BINDING_LOCAL);
 
-                udpSend.Send(PKT_BCAST, 4, multicastEndpoint);
+                udpSend.Send(discoveryPacket, 4, multicastEndpoint);
                 udpSend.Close();
 
                 List<UDPResponse> responses = WaitForResponses(udpServer, RESPONSE_LOCAL);

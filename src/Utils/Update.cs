@@ -30,7 +30,7 @@ namespace BraviLin.Utils
 
         private const string NETWORK_UPDATE_ROUTE = "/config/network";
         private const string GET_TRANSMITTER_NAME_ROUTE = "/transmitters/local";
-        private const string SET_TRNASMITTER_NAME_ROUTE = "/transmitters/{id}";
+        private const string SET_TRANSMITTER_NAME_ROUTE = "/transmitters/{id}";
         private const string HOSTNAME_ROUTE = "/config/hostname";
         private const string CHANNEL_UPDATE_ROUTE = "/channels/{id}";
         // Olimex:
@@ -224,7 +224,7 @@ namespace BraviLin.Utils
                 string updateUrl = device.Url + OUTPUT_LIGHTING_UPDATE_ROUTE;
                 // Scales a 0 to 100 percent value to the 0 to 255 range, with Convert rounding to
                 // even. For example, 50 gives 127.5, which becomes 128, and 100 gives 255.
-                int lightingValue = Convert.ToInt32(((double)value / 100.0) * 255);
+                int lightingValue = Convert.ToInt32((value / 100.0) * 255);
                 string json = $"{{\"value\":{lightingValue},\"channels\":[{string.Join(",", channels)}]}}";
                 response = await client.PostAsync(updateUrl, new StringContent(json, Encoding.UTF8, "application/json"));
             }
@@ -368,7 +368,7 @@ namespace BraviLin.Utils
 
             Log.InfoFormat("Set label on {0} s/n {1} to {2}", device.IP, device.SerialNumber, name);
 
-            string updateUrl = device.Url + CHANNEL_UPDATE_ROUTE.Replace("{id}", id.ToString()); ;
+            string updateUrl = device.Url + CHANNEL_UPDATE_ROUTE.Replace("{id}", id.ToString());
 
             if (!await AuthorizeAsync(device, username, password, client))
             {

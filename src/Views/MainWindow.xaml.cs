@@ -866,14 +866,11 @@ namespace BraviLin.Views
 
 		private void OnSelect(object sender, RoutedEventArgs e)
 		{
-			var d = (MainViewModel)DataContext;
 			UpdateAvailableOperations();
 		}
 
 		private void OnUnselect(object sender, RoutedEventArgs e)
 		{
-			var d = (MainViewModel)DataContext;
-
 			UpdateAvailableOperations();
 		}
 
