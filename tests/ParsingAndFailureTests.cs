@@ -14,10 +14,10 @@ using static BraviLin.Tests.StandInDevices;
 namespace BraviLin.Tests
 {
     /// <summary>
-    /// The rules and error paths that the jobs rest on.
+    /// The parsing rules and failure paths that the operations rest on.
     /// </summary>
     [Collection("devices")]
-    public class RuleTests
+    public class ParsingAndFailureTests
     {
         private class OlimexParser : OlimexDiscoverer
         {

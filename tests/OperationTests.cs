@@ -14,14 +14,14 @@ using static BraviLin.Tests.StandInDevices;
 namespace BraviLin.Tests
 {
     /// <summary>
-    /// One test a job of the window, each against the stand-in devices.
+    /// One test for each operation of the window, each against the stand-in devices.
     /// </summary>
     [Collection("devices")]
-    public class JobTests
+    public class OperationTests
     {
         private readonly StandInDevices standIn;
 
-        public JobTests(StandInDevices standIn)
+        public OperationTests(StandInDevices standIn)
         {
             this.standIn = standIn;
         }
